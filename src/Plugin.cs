@@ -82,6 +82,7 @@ namespace Skysail
                 "Saves your skeleton about 1 s into every fall (without opening the sail) for the editor; each fall replaces the last.");
             // Applies every [HarmonyPatch] class in this assembly, including the item and pose
             // hooks. It runs after all entries are bound, because the patches read them.
+            Sails.Register();
             new Harmony(GUID).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo(NAME + " " + VERSION + " loaded");
         }

@@ -132,13 +132,14 @@ internal static class Sails
     /// </summary>
     internal static int TierOf(ItemDrop.ItemData item) {
         if (item?.m_dropPrefab == null) return 0;
+        if (item.m_dropPrefab.GetComponent<SailTier>() is { } mark) return mark.Tier;
         var name = item.m_dropPrefab.name;
         for (var t = 1; t <= Count; t++)
             if (Tiers[t].Sources[0] == name) return t;
         // A table value of 0 stops here with no tier; such a name never reaches the name guess.
         if (Extra.TryGetValue(name, out var v)) return v;
         // Any other cape: guess a tier from its name.
-        if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shoulders) return 0;
+        if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shoulder) return 0;
         return GuessTier(name);
     }
 
