@@ -240,10 +240,8 @@ public class Host
                 Frames(0);
                 break;
             case "up":
-                var rb = Local.GetComponent<Rigidbody>();
                 var p = Local.transform.position;
-                rb.position = new Vector3(p.x, GroundBelow(p) + Num(1), p.z);
-                rb.linearVelocity = Vector3.zero;
+                Local.TeleportTo(new Vector3(p.x, GroundBelow(p) + Num(1), p.z));
                 break;
             case "jump":
                 ZInput.Press("Jump");

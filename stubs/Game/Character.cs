@@ -38,6 +38,14 @@ public class Character : MonoBehaviour
 
     private void StopEmote() => CurrentEmote = null;
 
+    /// <summary>Puts the character there at rest; a fall starts from there.</summary>
+    public void TeleportTo(Vector3 pos)
+    {
+        m_body.position = pos;
+        m_body.linearVelocity = Vector3.zero;
+        m_maxAirAltitude = pos.y;
+    }
+
     /// <summary>Gravity in the air, standing on the ground, fall tracking and fall damage.</summary>
     protected void UpdateMotion(float dt)
     {
