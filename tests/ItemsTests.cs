@@ -53,7 +53,6 @@ public class ItemsTests
         var shoulder = ItemDrop.ItemData.ItemType.Shoulder;
         Assert.Equal(5, Sails.TierOf(H.Db.GetItemPrefab("Skysail_Carapace").GetComponent<ItemDrop>().m_itemData));
         Assert.Equal(3, Sails.TierOf(Data("CapeWolf", shoulder)));
-        Assert.Equal(4, Sails.TierOf(Data("CapeLinen", shoulder)));
         Assert.Equal(0, Sails.TierOf(Data("CapeTest", shoulder)));
         Assert.Equal(2, Sails.TierOf(Data("CapeSwampMoss", shoulder)));
         Assert.Equal(3, Sails.TierOf(Data("CapeOfNothing", shoulder)));

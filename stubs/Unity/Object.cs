@@ -320,7 +320,7 @@ namespace UnityEngine
 
         static IEnumerable<FieldInfo> Fields(Type t) =>
             t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-             .Where(f => !f.IsNotSerialized && !f.IsInitOnly);
+             .Where(f => !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly);
 
         static object Copy(object v, Dictionary<Object, Object> map)
         {
@@ -338,7 +338,7 @@ namespace UnityEngine
                     return list;
             }
             var type = v.GetType();
-            if (type.IsValueType || v is string || v is Delegate || !type.IsSerializable) return v;
+            if (type.IsValueType || type.Assembly == typeof(object).Assembly || !type.IsDefined(typeof(SerializableAttribute), false)) return v;
             var copy = Activator.CreateInstance(type, true);
             for (var t = type; t != typeof(object); t = t.BaseType)
                 foreach (var f in Fields(t))
