@@ -8,6 +8,8 @@ namespace Tests;
 
 public class ItemsTests
 {
+    static void SceneAwake() => typeof(ZNetScene).GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(H.Scene, null);
+
     [Fact]
     public void RecipesListTheWingcapesAndTheHooksAddNothingTwice()
     {
@@ -32,7 +34,7 @@ public class ItemsTests
 
         int items = H.Db.m_items.Count, recipes = H.Db.m_recipes.Count, prefabs = H.Scene.m_prefabs.Count;
         H.Db.CopyOtherDB(H.Db);
-        typeof(ZNetScene).GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(H.Scene, null);
+        SceneAwake();
         Assert.Equal((items, recipes, prefabs), (H.Db.m_items.Count, H.Db.m_recipes.Count, H.Scene.m_prefabs.Count));
     }
 
@@ -81,7 +83,7 @@ public class ItemsTests
         Items.All.Add(lost);
         try
         {
-            typeof(ZNetScene).GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(H.Scene, null);
+            SceneAwake();
             Assert.Contains("Could not build Skysail_Lost: no source item found.", log());
             Assert.Contains("Skysail_Odd recipe: unknown item 'Bronze:x'.", log());
             var r = H.Db.m_recipes.Single(x => x.m_item.name == "Skysail_Odd");

@@ -18,7 +18,6 @@ public class Character : MonoBehaviour
     protected Rigidbody m_body;
     protected ZNetView m_nview;
     internal string CurrentEmote;
-    internal bool CurrentEmoteOneShot;
 
     public bool IsOnGround() => m_body != null && m_body.OnGround;
     public bool IsDead() => m_dead;
@@ -129,11 +128,7 @@ public class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
-    public void StartEmote(string emote, bool oneShot = true)
-    {
-        CurrentEmote = emote;
-        CurrentEmoteOneShot = oneShot;
-    }
+    public void StartEmote(string emote, bool oneShot = true) => CurrentEmote = emote;
 }
 
 public class HitData
@@ -143,7 +138,7 @@ public class HitData
     public struct DamageTypes { public float m_damage; }
 
     [Serializable]
-    public struct DamageModPair { public int m_type; public int m_modifier; }
+    public struct DamageModPair { }
 
     public HitType m_hitType;
     public DamageTypes m_damage;

@@ -63,7 +63,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
     }
 
     public static class LayerMask
@@ -153,7 +152,7 @@ namespace UnityEngine
                     far = Math.Min(far, Math.Max(t1, t2));
                     miss = near > far;
                 }
-                if (!miss && near < best) { best = near; hit = new RaycastHit { distance = near, point = origin + d * near }; }
+                if (!miss && near < best) { best = near; hit = new RaycastHit { distance = near }; }
             }
             return best <= maxDistance;
         }
