@@ -22,8 +22,8 @@ namespace UnityEngine
 
         /// <summary>
         /// One frame: FixedUpdate at each fixed step, each followed by the physics step; Update;
-        /// coroutines waiting on null; the animators; the cloth step; LateUpdate; coroutines
-        /// waiting on the end of the frame.
+        /// coroutines waiting on null; the animators; the cloth step; LateUpdate; the objects
+        /// destroyed in the frame go; coroutines waiting on the end of the frame.
         /// </summary>
         public static void Step(float dt)
         {
@@ -43,6 +43,7 @@ namespace UnityEngine
             foreach (var a in Running<Animator>()) a.Evaluate();
             MagicaManager.Step();
             Send("LateUpdate");
+            Object.DestroyDoomed();
             Coroutine.Run(true);
         }
 

@@ -48,6 +48,7 @@ namespace UnityEngine
         /// <summary>The shared mesh posed by its bones, in the renderer's own space.</summary>
         public void BakeMesh(Mesh mesh, bool useScale)
         {
+            Check();
             var src = sharedMesh;
             var v = (Vector3[])src.vertices.Clone();
             var w = src.boneWeights;

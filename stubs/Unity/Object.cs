@@ -18,7 +18,10 @@ namespace UnityEngine
 
         public Object() { Live.Add(this); }
 
-        public virtual string name { get => _name; set => _name = value ?? ""; }
+        public virtual string name { get { Check(); return _name; } set => _name = value ?? ""; }
+
+        /// <summary>A destroyed object throws when it is used, as in Unity.</summary>
+        internal void Check() { if (Destroyed) throw new MissingReferenceException("The " + GetType().Name + " has been destroyed but you are still trying to access it."); }
 
         static bool Alive(Object o) => (object)o != null && !o.Destroyed;
         public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) && Alive(a) : true;
@@ -27,12 +30,24 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object o) { } // the stand-in never unloads a scene
 
+        /// <summary>As in Unity, the object goes at the end of the frame (Frame.Step).</summary>
         public static void Destroy(Object o)
         {
-            if (!Alive(o)) return;
-            if (o is GameObject go) go.DestroyAll();
-            else if (o is Component c) c.DestroyComponent();
-            else { o.Destroyed = true; Live.Remove(o); }
+            if (Alive(o)) Doomed.Add(o);
+        }
+
+        static readonly List<Object> Doomed = new List<Object>();
+
+        internal static void DestroyDoomed()
+        {
+            foreach (var o in Doomed.ToArray())
+            {
+                if (!Alive(o)) continue;
+                if (o is GameObject go) go.DestroyAll();
+                else if (o is Component c) c.DestroyComponent();
+                else { o.Destroyed = true; Live.Remove(o); }
+            }
+            Doomed.Clear();
         }
 
         /// <summary>Copies the object with its children and components: see Cloner.</summary>
@@ -141,7 +156,7 @@ namespace UnityEngine
         internal void Attach(GameObject go) => _go = go;
         public GameObject gameObject => _go;
         public Transform transform => _go.transform;
-        public override string name { get => _go.name; set => _go.name = value; }
+        public override string name { get { Check(); return _go.name; } set => _go.name = value; }
 
         public T GetComponent<T>() => _go.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
@@ -191,7 +206,9 @@ namespace UnityEngine
         {
             Waiting.Remove(this);
             if (Owner == null || !Owner.gameObject.activeInHierarchy) return;
-            if (!Routine.MoveNext()) return;
+            // As in Unity, an exception is logged and ends the coroutine.
+            try { if (!Routine.MoveNext()) return; }
+            catch (Exception e) { Console.WriteLine("[Error  :   Unity] coroutine of " + Owner.GetType().Name + ": " + e); return; }
             EndOfFrame = Routine.Current is WaitForEndOfFrame;
             Frame = Time.frameCount;
             Waiting.Add(this);
@@ -208,6 +225,11 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame { }
 
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public class Transform : Component
     {
         [NonSerialized] internal Transform Parent;
@@ -216,7 +238,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent => Parent;
+        public Transform parent { get { Check(); return Parent; } }
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
 
