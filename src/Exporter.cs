@@ -54,7 +54,8 @@ internal static class Exporter
         // Runs whether or not the character export toggle is on.
         FallTick(__instance);
 
-        if (!Plugin.ExportPlayer.Value) return;
+        // The clock starts anew each time the toggle is turned on.
+        if (!Plugin.ExportPlayer.Value) { _stillSince = -1f; return; }
         var p = __instance;
         // Only save it standing still on the ground, so the pose is not mid change. A few seconds of that saves, then the toggle turns itself off.
         var rb = p.GetComponent<Rigidbody>();

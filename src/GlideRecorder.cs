@@ -22,12 +22,17 @@ namespace Skysail
         /// only one recording runs at a time.
         /// </summary>
         static bool _running;
+        /// <summary>
+        /// The player recording. It reads as null once that player is destroyed (death, logout),
+        /// which also ends the coroutine, so a new recording may start.
+        /// </summary>
+        static Player _recorder;
 
         [HarmonyPostfix, HarmonyPatch(typeof(Player), "Update")]
         static void Tick(Player __instance)
         {
             // Only the local player records, and only while the RecordGlide setting is on.
-            if (__instance != Player.m_localPlayer || _running || !Plugin.RecordGlide.Value) return;
+            if (__instance != Player.m_localPlayer || (_running && _recorder != null) || !Plugin.RecordGlide.Value) return;
             // An OpenTier of 0 means no glide. Resetting the start time makes the next glide count
             // from its own start.
             if (Flight.OpenTier == 0) { _glidingSince = -1; return; }
@@ -39,6 +44,7 @@ namespace Skysail
 
             // Set before the coroutine starts, so the next Update cannot start a second recording.
             _running = true;
+            _recorder = __instance;
             __instance.Message(MessageHud.MessageType.TopLeft, "Skysail: recording the glide...");
             __instance.StartCoroutine(Record(__instance));
         }
@@ -219,6 +225,8 @@ namespace Skysail
             for (int i = 0; i < bones.Count; i++)
             {
                 var b = bones[i];
+                // A bone destroyed during the glide writes null, as in the frames.
+                if (b == null) { sb.Append(i > 0 ? ",null" : "null"); continue; }
                 // The value is -1 for root's direct children, because the upward walk stops before
                 // root.
                 int par = b.parent != null ? bones.IndexOf(b.parent) : -1;

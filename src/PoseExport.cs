@@ -22,11 +22,16 @@ namespace Skysail
         /// Keeps a second run from starting while the coroutine is still going.
         /// </summary>
         private static bool _running;
+        /// <summary>
+        /// The player of the run. It reads as null once that player is destroyed (death, logout),
+        /// which also ends the coroutine, so a new run may start.
+        /// </summary>
+        private static Player _runner;
 
         [HarmonyPostfix, HarmonyPatch(typeof(Player), "Update")]
         private static void Tick(Player __instance)
         {
-            if (__instance != Player.m_localPlayer || _running || !Plugin.ExportPoses.Value)
+            if (__instance != Player.m_localPlayer || (_running && _runner != null) || !Plugin.ExportPoses.Value)
                 return;
             Player p = __instance;
             Rigidbody body = p.GetComponent<Rigidbody>();
@@ -50,6 +55,9 @@ namespace Skysail
             // moves.
             Plugin.ExportPoses.Value = false;
             _running = true;
+            _runner = p;
+            // The next run waits its own three seconds.
+            _stillSince = -1f;
             p.Message(MessageHud.MessageType.Center, "Skysail: saving the emote poses, stand still...", 0, null);
             p.StartCoroutine(Run(p));
         }
@@ -188,12 +196,14 @@ namespace Skysail
                     sb.Append(",");
                 // UVs and triangles are written once per part. Poses carry only vertex positions,
                 // in the same order.
+                // A renderer destroyed during the emotes writes a part with no uv or triangles.
                 Mesh m = new Mesh();
-                sk.BakeMesh(m, true);
+                if (sk != null)
+                    sk.BakeMesh(m, true);
                 Vector2[] uv = m.uv;
                 int[] tris = m.triangles;
                 Object.Destroy(m);
-                sb.Append("{\"name\":\"").Append(sk.name).Append("\",\"uv\":[");
+                sb.Append("{\"name\":\"").Append(sk != null ? sk.name : "?").Append("\",\"uv\":[");
                 for (int k = 0; k < uv.Length; k++)
                 {
                     if (k > 0)
@@ -208,7 +218,7 @@ namespace Skysail
                     sb.Append(tris[k]);
                 }
                 sb.Append("]");
-                Material sm = sk.sharedMaterial;
+                Material sm = sk != null ? sk.sharedMaterial : null;
                 Texture tex = sm != null && sm.HasProperty("_MainTex") ? sm.mainTexture : null;
                 if (tex != null)
                 {

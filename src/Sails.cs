@@ -171,9 +171,8 @@ internal static class Sails
             var prev = RenderTexture.active;
             RenderTexture.active = rt;
             var cut = new Texture2D((int)r.width, (int)r.height, TextureFormat.RGBA32, false);
-            // The sprite rect is mirrored vertically for the read. On a 512-pixel-high texture, a
-            // rect at y 0 and 64 high is read from y 448.
-            cut.ReadPixels(new Rect(r.x, tex.height - r.y - r.height, r.width, r.height), 0, 0);
+            // The sprite rect and the read both count from the bottom-left corner.
+            cut.ReadPixels(new Rect(r.x, r.y, r.width, r.height), 0, 0);
             cut.Apply();
             RenderTexture.active = prev;
             RenderTexture.ReleaseTemporary(rt);
