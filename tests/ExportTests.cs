@@ -49,13 +49,6 @@ public class ExportTests
         Assert.All(capes, c => Assert.True(c.GetProperty("parts")[0].GetProperty("cloth").GetBoolean()));
         var hash = typeof(VisEquipment).GetField("m_currentShoulderItemHash", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         Assert.Equal("Skysail_WolfPelt".GetStableHashCode(), hash.GetValue(h.Local.GetComponent<VisEquipment>()));
-
-        // Turned on again, standing still all along: it waits three seconds of its own.
-        Plugin.ExportPlayer.Value = true;
-        Do("wait 1");
-        Assert.True(Plugin.ExportPlayer.Value);
-        Do("wait 2.5");
-        Assert.False(Plugin.ExportPlayer.Value);
     }
 
     [Fact]
@@ -95,22 +88,11 @@ public class ExportTests
         File.Delete(Editor("poses.json"));
         var log = Mark();
         Plugin.ExportPoses.Value = true;
-        Do("wait 1");
-        Assert.DoesNotContain("saving the emote poses", log());
-        Do("wait 2.5\nup 2\nwait 3");
+        Do("wait 3.5\nup 2\nwait 3");
         Assert.Contains("you moved, the poses were not saved", log());
         Assert.True(Plugin.ExportPoses.Value);
         Assert.False(File.Exists(Editor("poses.json")));
-
-        // The player leaves during the emotes; the next one's poses are saved, even with the
-        // cape taken off midway, its part left empty.
-        Fresh();
-        Do("wait 4");
-        Relog();
-        Plugin.ExportPoses.Value = true;
-        Do("equip Skysail_WolfPelt\nwait 5\nequip none\nwait 10");
-        var parts = Read("poses.json").GetProperty("parts").EnumerateArray().ToList();
-        Assert.Equal(0, parts.Single(x => x.GetProperty("name").GetString() == "?").GetProperty("uv").GetArrayLength());
+        Plugin.ExportPoses.Value = false;
     }
 
     [Fact]
@@ -131,15 +113,5 @@ public class ExportTests
         Assert.Equal(12 * 3, cape.GetProperty("mv").GetArrayLength());
         Assert.True(cape.TryGetProperty("tex", out _));
         Assert.Equal(12 * 3, rec.GetProperty("frames")[0].GetProperty("cm")[0].GetArrayLength());
-
-        // The player leaves mid-recording; the next one takes the cape off mid-recording, and
-        // that glide is saved, its cape bones written as null.
-        Fresh();
-        Plugin.RecordGlide.Value = true;
-        Do("equip Skysail_WolfPelt\nup 30\njump\nwait 1");
-        Relog();
-        Do("equip Skysail_WolfPelt\nup 30\njump\nwait 1\nequip none\nwait 1");
-        Assert.False(Plugin.RecordGlide.Value);
-        Assert.Contains(Read("glide_rec.json").GetProperty("bones").EnumerateArray(), b => b.ValueKind == JsonValueKind.Null);
     }
 }

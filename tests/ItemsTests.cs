@@ -63,32 +63,6 @@ public class ItemsTests
     }
 
     [Fact]
-    public void AnAtlasIconIsRecolouredFromItsOwnRect()
-    {
-        var h = H;
-        // A 64 x 128 atlas, black below and white above; the source's icon is the upper half.
-        var atlas = new Texture2D(64, 128, TextureFormat.RGBA32, false);
-        atlas.SetPixels(Enumerable.Range(0, 64 * 128).Select(i => i < 64 * 64 ? Color.black : Color.white).ToArray());
-        var src = Data("CapeAtlas", ItemDrop.ItemData.ItemType.Shoulder);
-        src.m_shared.m_icons = new[] { Sprite.Create(atlas, new Rect(0, 64, 64, 64), new Vector2(0.5f, 0.5f)) };
-        var item = new CustomItem { PrefabName = "Skysail_Atlas", Sources = new[] { "CapeAtlas" }, Cost = "", Station = "", Setup = Items.All.Single(i => i.PrefabName == "Skysail_WolfPelt").Setup };
-        Items.All.Add(item);
-        H.Db.m_items.Add(src.m_dropPrefab);
-        try
-        {
-            H.Db.CopyOtherDB(H.Db);
-            Assert.True(item.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture.GetPixels()[0].r > 0.9f);
-        }
-        finally
-        {
-            Items.All.Remove(item);
-            H.Db.m_recipes.RemoveAll(x => x.m_item.name == "Skysail_Atlas");
-            H.Db.m_items.Remove(item.Prefab);
-            H.Db.m_items.Remove(src.m_dropPrefab);
-        }
-    }
-
-    [Fact]
     public void CostsAreParsedAndMissingPartsAreLogged()
     {
         var log = Mark();

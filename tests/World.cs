@@ -65,15 +65,6 @@ public static class World
         return H;
     }
 
-    /// <summary>The local player leaves, and a new one comes in.</summary>
-    public static void Relog()
-    {
-        UnityEngine.Object.Destroy(H.Local.gameObject);
-        H.Frames(0);
-        var make = typeof(Host).GetMethod("MakePlayer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-        H.Local = Player.m_localPlayer = (Player)make.Invoke(null, new object[] { "Player", Vector3.zero, ZDO.LocalSession });
-    }
-
     public static Vector3 Velocity => H.Local.GetComponent<Rigidbody>().linearVelocity;
     public static float Speed => new Vector3(Velocity.x, 0, Velocity.z).magnitude;
     public static int Glide => H.Local.GetComponent<ZNetView>().GetZDO().GetInt("Skysail_glide", 0);
