@@ -172,7 +172,7 @@ internal static class Sails
             RenderTexture.active = rt;
             var cut = new Texture2D((int)r.width, (int)r.height, TextureFormat.RGBA32, false);
             // The sprite rect and the read both count from the bottom-left corner.
-            cut.ReadPixels(new Rect(r.x, r.y, r.width, r.height), 0, 0);
+            cut.ReadPixels(r, 0, 0);
             cut.Apply();
             RenderTexture.active = prev;
             RenderTexture.ReleaseTemporary(rt);
