@@ -158,13 +158,13 @@ namespace Skysail
             }
 
             float fwd = t.Forward, desc = t.Descent;
-            bool brake = ZInput.GetButton("Forward") || ZInput.GetJoyLeftStickY() < -0.5f;
-            bool push = ZInput.GetButton("Backward") || ZInput.GetJoyLeftStickY() > 0.5f;
-            if (!CanInput(p)) { brake = push = false; }
+            bool dive = ZInput.GetButton("Forward") || ZInput.GetJoyLeftStickY() < -0.5f;
+            bool brake = ZInput.GetButton("Backward") || ZInput.GetJoyLeftStickY() > 0.5f;
+            if (!CanInput(p)) { dive = brake = false; }
             // Forward input scales speed by 1.35 and descent by 1.8. Backward input halves speed
             // and scales descent by 0.8.
-            if (brake) { fwd *= 1.35f; desc *= 1.8f; }
-            else if (push) { fwd *= 0.5f; desc *= 0.8f; }
+            if (dive) { fwd *= 1.35f; desc *= 1.8f; }
+            else if (brake) { fwd *= 0.5f; desc *= 0.8f; }
 
             // Below 2 m, the sink rate is capped at 1 m/s. An upward value is left as it is.
             if (Height(p) < 2f) desc = Mathf.Max(desc, -1f); // flare before touchdown
