@@ -72,10 +72,10 @@ internal static class CapeWind
         if (gd.sqrMagnitude < 0.01f) gd = Vector3.down;
 
         // Blend the game's gravity toward the player's back (like a cloak in the wind), weighted by how far along the glide is
-        var fwd = -player.transform.forward;
+        var back = -player.transform.forward;
         // The blend is CapeStream × weight, and Slerp clamps it to 0..1. With CapeStream 0.8 at
         // half glide (w 0.5), gravity turns 40% of the way toward the player's back.
-        var dir = Vector3.Slerp(gd.normalized, fwd, Plugin.CapeStream.Value * w).normalized;
+        var dir = Vector3.Slerp(gd.normalized, back, Plugin.CapeStream.Value * w).normalized;
         s.gravityDirection = new float3(dir.x, dir.y, dir.z);
         // At full glide this is the cape's own gravity times CapeGravity; 5 × 0.5 gives 2.5.
         s.gravity = Mathf.Lerp(orig.g, orig.g * Plugin.CapeGravity.Value, w);
