@@ -86,7 +86,7 @@ namespace Skysail
                 if (Time.time < _next) return;
                 _next = Time.time + 0.2f;
                 var z = _nv != null ? _nv.GetZDO() : null;
-                tier = z != null ? z.GetInt("Skysail_glide", 0) : 0;
+                tier = z != null ? z.GetInt(Flight.ZdoKey, 0) : 0;
             }
             tier = Mathf.Clamp(tier, 0, Sails.Count);
             // Only a change of tier acts here. Switching between two nonzero tiers also restarts
@@ -141,13 +141,12 @@ namespace Skysail
         {
             // Once the character has been in the air for HoldAfter seconds, the current
             // pose is stored and kept from then on.
-            const float holdAfter = HoldAfter;
-            if (!_held && holdAfter >= 0)
+            if (!_held && HoldAfter >= 0)
             {
                 // The local player counts time off the ground, which resets on landing. Others
                 // count time since their tier turned nonzero.
                 float t = _p == Player.m_localPlayer ? _airT : _glideT;   // others: time since their glide began
-                if (t >= holdAfter)
+                if (t >= HoldAfter)
                 {
                     _pose = new Quaternion[_bones.Length];
                     for (int i = 0; i < _bones.Length; i++) _pose[i] = _bones[i] != null ? _bones[i].localRotation : Quaternion.identity;
