@@ -16,7 +16,7 @@ internal static class Exporter
     // Once, as soon as the game has its item data: every cape texture, saved for the capes editor
     private static bool _capesDone;
 
-    // Touchdown experiment: seconds airborne (for the hang time), seconds spent in the fall animation, and the pose saved just before landing
+    // Seconds airborne (for the hang time), seconds spent in the fall animation, and the pose saved just before landing
     private static float _air, _fallFor;
     /// <summary>
     /// True once this airtime's pose is written or a sail opened, so nothing more is written until
@@ -77,7 +77,7 @@ internal static class Exporter
         catch (Exception e) { Plugin.Log.LogWarning("[export] " + e); }
     }
 
-    /// <summary>Touchdown test. While airborne we sample the live pose every tenth of a second and time how long the fall animation plays. If the fall lasts a second the pose is written at once; otherwise the last sample, taken just before landing, is written when the player lands.</summary>
+    /// <summary>While airborne we sample the live pose every tenth of a second and time how long the fall animation plays. If the fall lasts a second the pose is written at once; otherwise the last sample, taken just before landing, is written when the player lands.</summary>
     private static void FallTick(Player p)
     {
         if (!Plugin.ExportFall.Value) return;
@@ -135,7 +135,7 @@ internal static class Exporter
         // Positions and rotations are taken relative to the player root, so they do not depend on
         // where the player stands or faces.
         var toRoot = root.worldToLocalMatrix;
-        var fixModel = Quaternion.Inverse(root.rotation);
+        var toRootRot = Quaternion.Inverse(root.rotation);
         var bones = new List<Transform>();
         // Each bone and every ancestor below the root is listed once. The order runs child before
         // parent, unlike the parents-first list in Save.
@@ -154,7 +154,7 @@ internal static class Exporter
         {
             var t = bones[i];
             var pos = toRoot.MultiplyPoint3x4(t.position);
-            var rot = fixModel * t.rotation;
+            var rot = toRootRot * t.rotation;
             if (i > 0) sb.Append(',');
             sb.Append("{\"n\":\"").Append(t.name).Append("\",\"pos\":[")
               .Append(pos.x.ToString("0.####", ic)).Append(',').Append(pos.y.ToString("0.####", ic)).Append(',').Append(pos.z.ToString("0.####", ic)).Append("],\"rot\":[")
@@ -173,7 +173,7 @@ internal static class Exporter
     {
         var root = p.transform;
         var toRoot = root.worldToLocalMatrix;
-        var fixModel = Quaternion.Inverse(root.rotation);
+        var toRootRot = Quaternion.Inverse(root.rotation);
 
         var parts = new List<SkinnedMeshRenderer>();
         foreach (var sk in p.GetComponentsInChildren<SkinnedMeshRenderer>())
@@ -222,7 +222,7 @@ internal static class Exporter
             // -1 marks a top-level bone whose parent is the root or is not in the list.
             var pi = t.parent != null && index.ContainsKey(t.parent) ? index[t.parent] : -1;
             var pos = toRoot.MultiplyPoint3x4(t.position);
-            var rot = fixModel * t.rotation;
+            var rot = toRootRot * t.rotation;
             var lrot = t.localRotation;
             if (i > 0) json.Append(',');
             json.Append("{\"n\":\"").Append(t.name).Append("\",\"p\":").Append(pi).Append(",\"pos\":[")
