@@ -80,9 +80,9 @@ namespace Skysail
                 "Records 4 s of your next glide (body, cape) for the glide editor, then turns itself off.");
             ExportFall = Config.Bind("9 - Debug", "ExportFallPose", false,
                 "Saves your skeleton about 1 s into every fall (without opening the sail) for the editor; each fall replaces the last.");
+            Sails.Register();
             // Applies every [HarmonyPatch] class in this assembly, including the item and pose
             // hooks. It runs after all entries are bound, because the patches read them.
-            Sails.Register();
             new Harmony(GUID).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo(NAME + " " + VERSION + " loaded");
         }
